@@ -1,4 +1,5 @@
 using Serilog;
+using System.Text.RegularExpressions;
 using Dorrorel_Core.Interfaces.Communications;
 using Dorrorel_Core.Interfaces.Global;
 using Dorrorel_Core.Interfaces.Sources;
