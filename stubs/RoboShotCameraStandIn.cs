@@ -52,7 +52,10 @@ namespace Stubs
         /// </summary>
         public bool WaitForCommands(int count, int timeoutMilliseconds = 3000)
         {
-            return SpinWait.SpinUntil(() => Received.Count >= count, timeoutMilliseconds);
+            return SpinWait.SpinUntil(() =>
+            {
+                lock (_lock) return _received.Count >= count;
+            }, timeoutMilliseconds);
         }
 
         public override string ToString()
