@@ -21,12 +21,16 @@ namespace RalleTia
         public State.Network Network { get; } = new State.Network();
         
 #region Utilities
-        private async Task GetDeviceInfo()
+        /// <summary>
+        /// Returns false when the network settings were not read.
+        /// </summary>
+        private async Task<bool> GetDeviceInfo()
         {
             // isInitializing lets this run before IsRegistered is set; at that point this is the
             // only caller expected to send.
             var ipProps = await SendCommand("network settings get", true);
             ProcessIp(ipProps);
+            return ipProps != string.Empty;
         }
 #endregion
 
@@ -254,8 +258,10 @@ namespace RalleTia
                         // turns on after the network settings are read.
                         Task.Run(async () =>
                         {
-                            await GetDeviceInfo();
-                            IsRegistered = true;
+                            if (await GetDeviceInfo())
+                            {
+                                IsRegistered = true;
+                            }
                         });
                     }
                     else if (parseable.Contains("error"))
@@ -326,8 +332,8 @@ namespace RalleTia
             ClassLogger.Debug("[{Device}]: Unregistering from RoboShot Camera", this);
             IsRegistered = false;
             _communicationDriver.Disconnect();
-            // Wakes callers blocked on the semaphore or the post-reply delay, so they return empty
-            // instead of sending.
+            // Wakes callers blocked on the semaphore, the reply or the post-reply delay, so they
+            // return empty instead of sending.
             _cancelActivities.Cancel();
         }
         
@@ -395,12 +401,14 @@ namespace RalleTia
         }
 
         /// <summary>
-        /// Waits up to 2 seconds for an "OK" reply to this message.
+        /// Waits up to 2 seconds for an "OK" reply to this message, or until Unregister cancels
+        /// activities.
         /// </summary>
         private async Task<string> TransmitMessage(string message)
         {
-            var getMessageTask = new TaskCompletionSource<string>(_cancelActivities.Token);
-            var timerissleeping = new CancellationTokenSource(2000); // Safeguard Cancellation
+            var getMessageTask = new TaskCompletionSource<string>();
+            using var timerissleeping = CancellationTokenSource.CreateLinkedTokenSource(_cancelActivities.Token);
+            timerissleeping.CancelAfter(2000); // Safeguard Cancellation
             var timeout = new TaskCompletionSource<bool>();
             timerissleeping.Token.Register(() => timeout.SetResult(true)); 
             // Subscribed before sending, so a reply that arrives quickly is still seen.
@@ -414,6 +422,7 @@ namespace RalleTia
             }
             catch (Exception e)
             {
+                CommandResponseTokenReceived -= Callback;
                 if (_cancelActivities.IsCancellationRequested)
                 {
                     return string.Empty;
@@ -423,6 +432,8 @@ namespace RalleTia
             }
 
             var finished = await Task.WhenAny(messageTask, timeout.Task);
+            // No reply is waited for past this point, so a late one is not handed to this callback.
+            CommandResponseTokenReceived -= Callback;
 
             // A disconnect during the wait returns empty, even if a reply was matched.
             if (!_communicationDriver.IsConnected)

@@ -77,6 +77,32 @@ namespace Tests
         }
 
         [Fact]
+        public void Register_IsNotCompletedWhenUnregisteredBeforeTheSettingsAreRead()
+        {
+            using var registered = new ManualResetEventSlim();
+            _driver.Registered += (_, args) =>
+            {
+                if (args.IsRegistered)
+                {
+                    registered.Set();
+                }
+            };
+            _camera.DataReceived += (_, received) =>
+            {
+                if (received.String.Contains("Welcome"))
+                {
+                    _driver.Unregister();
+                }
+            };
+
+            _driver.Register();
+
+            Assert.False(registered.Wait(1000), "Registered was raised with true after Unregister");
+            Assert.False(_driver.IsRegistered);
+            Assert.Empty(_networkChanges);
+        }
+
+        [Fact]
         public void PanAndTilt_ReachTheCameraAndPanStopStopsBoth()
         {
             Register();
