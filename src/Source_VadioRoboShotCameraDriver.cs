@@ -407,10 +407,10 @@ namespace RalleTia
         private async Task<string> TransmitMessage(string message)
         {
             var getMessageTask = new TaskCompletionSource<string>();
-            using var timerissleeping = CancellationTokenSource.CreateLinkedTokenSource(_cancelActivities.Token);
-            timerissleeping.CancelAfter(2000); // Safeguard Cancellation
+            using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(_cancelActivities.Token);
+            timeoutSource.CancelAfter(2000); // Safeguard Cancellation
             var timeout = new TaskCompletionSource<bool>();
-            timerissleeping.Token.Register(() => timeout.SetResult(true)); 
+            timeoutSource.Token.Register(() => timeout.SetResult(true)); 
             // Subscribed before sending, so a reply that arrives quickly is still seen.
             CommandResponseTokenReceived += Callback;
             var messageTask = getMessageTask.Task;
