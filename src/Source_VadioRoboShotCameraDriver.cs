@@ -209,7 +209,7 @@ namespace RalleTia
             {
                 var found = _commands
                     .SelectMany(c => 
-                        from Match match in System.Text.RegularExpressions.Regex.Matches(message, c) select match.Index + match.Length)
+                        from Match match in Regex.Matches(message, c) select match.Index + match.Length)
                     .ToList();
                 found.Sort();
                 return found;
