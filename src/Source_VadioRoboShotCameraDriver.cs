@@ -374,30 +374,28 @@ namespace RalleTia
         /// </summary>
         private async Task<string> SendCommand(string message, bool isInitializing = false)
         {
+            // must be initializing for processing the welcome message or there are no events listening yet
+            if (!IsRegistered && !isInitializing) 
             {
-                // must be initializing for processing the welcome message or there are no events listening yet
-                if (!IsRegistered && !isInitializing) 
-                {
-                    ClassLogger.Warning("[{Device}]: Not Connected. Message: [{Message}] not sent", this, message);
-                    return string.Empty;
-                }
-
-                try
-                {
-                    await _messageInProgress.WaitAsync(_cancelActivities.Token);
-                }
-                catch (OperationCanceledException)
-                {
-                    ClassLogger.Warning("[{Device}]: Operation Cancelled: [{Message}] not sent", this, message);
-                    return string.Empty;
-                }
-
-                var result = await TransmitMessage(message);
-                // Released on every path after the wait succeeds, so the next queued command can
-                // proceed.
-                _messageInProgress.Release();
-                return result;
+                ClassLogger.Warning("[{Device}]: Not Connected. Message: [{Message}] not sent", this, message);
+                return string.Empty;
             }
+
+            try
+            {
+                await _messageInProgress.WaitAsync(_cancelActivities.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                ClassLogger.Warning("[{Device}]: Operation Cancelled: [{Message}] not sent", this, message);
+                return string.Empty;
+            }
+
+            var result = await TransmitMessage(message);
+            // Released on every path after the wait succeeds, so the next queued command can
+            // proceed.
+            _messageInProgress.Release();
+            return result;
         }
 
         /// <summary>
