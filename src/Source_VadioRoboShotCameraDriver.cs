@@ -162,7 +162,7 @@ namespace RalleTia
         /// <summary>
         /// Used as regex patterns, not plain text. Every match end marks a message boundary.
         /// </summary>
-        private readonly List<string> _commands = new List<string>() { REPLY_DELIMITER };
+        private readonly List<string> _messageDelimiters = new List<string>() { REPLY_DELIMITER };
         
         /// <summary>
         /// Milliseconds to wait after a reply before the semaphore is released, which spaces out
@@ -205,9 +205,9 @@ namespace RalleTia
         {
             // Returns the end index of every delimiter match, in ascending order. For "a> b> c",
             // that is 3 and 6.
-            List<int> FindIndexCommands(string message)
+            List<int> FindMessageEnds(string message)
             {
-                var found = _commands
+                var found = _messageDelimiters
                     .SelectMany(c => 
                         from Match match in Regex.Matches(message, c) select match.Index + match.Length)
                     .ToList();
@@ -231,21 +231,21 @@ namespace RalleTia
                 
                 ClassLogger.Verbose("-->[{MessageToProcess}]", messageToProcess);
                 
-                var indexCmds = FindIndexCommands(messageToProcess);
+                var messageEnds = FindMessageEnds(messageToProcess);
               
                 // No delimiter yet, so the text stays buffered until more data completes it.
-                if (indexCmds.Count == 0)
+                if (messageEnds.Count == 0)
                 {
                     ClassLogger.Debug("[{Device}]: Incomplete Message. Waiting for more", this);
                     return;
                 }
                 
-                int previousCommand = 0;
-                foreach (var index in indexCmds)
+                int previousEnd = 0;
+                foreach (var index in messageEnds)
                 {
                     
                     // Includes the delimiter. With ends 3 and 6, the slices are [0..3] and [3..6].
-                    var parseable = messageToProcess[previousCommand..index];
+                    var parseable = messageToProcess[previousEnd..index];
 
                     
                     // The checks run in this order, so a message holding several keywords is
@@ -279,12 +279,12 @@ namespace RalleTia
                     {
                         ClassLogger.Verbose("-->And it was parsed as a non valid message");
                     }
-                    previousCommand = index;
+                    previousEnd = index;
                 }
 
                 // Drops only complete messages. A trailing partial message stays for the next
                 // chunk.
-                _receiveBuffer.Remove(0, previousCommand);
+                _receiveBuffer.Remove(0, previousEnd);
                 if (_receiveBuffer.Length <= 0)
                 {
                     _resetBufferTimer.Stop();
